@@ -55,9 +55,9 @@ namespace POS_Tester.Tests
             {
                 var QRS = new QRScanner { Port = scanner.Port };
                 Assert.True(QRS.Connect());
-                string SerialNumberRead = "";
-                Assert.True(QRS.CheckSN(ref SerialNumberRead));
-                Assert.Equal(SerialNumber, SerialNumberRead);
+                string strSN = "";
+                Assert.True(QRS.CheckSN(ref strSN));
+                Assert.Equal(SerialNumber, strSN);
                 Assert.True(QRS.BuzzerOn(1));
                 Assert.False(QRS.BuzzerOn(2));
                 QRS.Disconnect();
