@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -67,6 +68,30 @@ namespace POS_Tester.Tests
             Assert.Equal("1.0.0.0", new QRScanner().get_version());
         }
 
+        [Fact]
+        public void AScannedQRCodeIsReadWhole()
+        {
+            string qr = new string('Q', 300);
+            using (var scanner = new FakeScanner(Frame))
+            {
+                var QRS = new QRScanner { Port = scanner.Port };
+                Assert.True(QRS.Connect());
+                scanner.Send(Encoding.ASCII.GetBytes(qr));
+                Thread.Sleep(100);
+                // Mono's SerialPort never raises DataReceived: call the handler as the port would.
+                // Its last step, QRReceived, needs PresentationFramework, which Mono lacks.
+                try
+                {
+                    typeof(QRScanner).GetMethod("SP_DataReceived", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(QRS, new object[] { null, null });
+                }
+                catch (TargetInvocationException e) when (e.InnerException is FileNotFoundException)
+                {
+                }
+                Assert.Equal(qr, QRS.getIncomingText());
+                QRS.Disconnect();
+            }
+        }
+
         // Plays the scanner on the master end of a pseudo-terminal; QRScanner opens its slave end
         class FakeScanner : IDisposable
         {
@@ -115,6 +140,11 @@ namespace POS_Tester.Tests
                 {
                     // the test closed the port or the pseudo-terminal
                 }
+            }
+
+            public void Send(byte[] data)
+            {
+                master.Write(data, 0, data.Length);
             }
 
             public void Dispose()

@@ -195,6 +195,11 @@ namespace POS_Tester
         }
         private void addDisplayText(object sender, RoutedEventArgs e)
         {
+            if (DisplayPOS.classDisplayPOS == null)
+            {
+                rtb_log.AppendText("Display POS : Customer Display Not Open" + Environment.NewLine);
+                return;
+            }
             this.Dispatcher.Invoke((Action)(() =>
             {
                 DisplayPOS.classDisplayPOS.Line12(false, false, line1.Text, line2.Text);

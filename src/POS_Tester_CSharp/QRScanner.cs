@@ -66,6 +66,7 @@ namespace POS_Tester
             int nCnt = 0;
             while (len != 0)
             {
+                Array.Resize(ref RcvBytes, Math.Max(RcvBytes.Length, nCnt + len));
                 serialport.Read(RcvBytes, nCnt, len);
                 nCnt += len;
                 Thread.Sleep(50);
