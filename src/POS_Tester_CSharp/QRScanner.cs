@@ -55,7 +55,7 @@ namespace POS_Tester
             serialport.WriteTimeout = 100;
             serialport.BaudRate = 115200;
             serialport.Parity = Parity.None;
-            serialport.DataBits = 8; ;
+            serialport.DataBits = 8;
             serialport.Handshake = Handshake.None;
         }
 
@@ -81,8 +81,7 @@ namespace POS_Tester
 
         public string getIncomingText()
         {
-            string incomingtext = IncomingText;
-            return incomingtext;
+            return IncomingText;
         }
 
         public void ClearQR()
@@ -105,7 +104,7 @@ namespace POS_Tester
 
                         serialport.DiscardInBuffer();
                         ////send command STARTSCAN (Default Keyboard data transfer)
-                        byte[] SCAN = new byte[] { 0x3B, 0x3E, (byte)0x50, (byte)0x41, (byte)0x31, 0x0D };
+                        byte[] SCAN = new byte[] { 0x3B, 0x3E, 0x50, 0x41, 0x31, 0x0D };
                         serialport.Write(SCAN, 0, SCAN.Length);
 
                         Thread.Sleep(100);
@@ -199,7 +198,7 @@ namespace POS_Tester
                     {
                         ////send command STARTSCAN (Default Keyboard data transfer)
                         serialport.DiscardInBuffer();
-                        byte[] SCAN = new byte[] { 0x3B, 0x3E, (byte)0x50, (byte)0x41, (byte)0x31, 0x0D };
+                        byte[] SCAN = new byte[] { 0x3B, 0x3E, 0x50, 0x41, 0x31, 0x0D };
                         serialport.Write(SCAN, 0, SCAN.Length);
                     }
                 }
@@ -299,9 +298,9 @@ namespace POS_Tester
                     }
                     
                     int nCnt = 0;
-                    bool bRcvFinsihed = false;
+                    bool bRcvFinished = false;
                     nWaitingResponseCnt = 0;
-                    while ((len != 0 || !bRcvFinsihed) && nWaitingResponseCnt < 20)
+                    while ((len != 0 || !bRcvFinished) && nWaitingResponseCnt < 20)
                     {
                         serialport.Read(ReceivedBytes, nCnt, len);
                         nCnt += len;
@@ -313,7 +312,7 @@ namespace POS_Tester
                         if(nCnt > 2) {
                             // if EOT is received.
                             if(ReceivedBytes[nCnt - 1] == 0x04)
-                                bRcvFinsihed = true;
+                                bRcvFinished = true;
                         }
                     }
 
@@ -364,7 +363,6 @@ namespace POS_Tester
             {
                 if (QRReceived != null)
                 {
-                    EventArgs e = new EventArgs();
                     var objAsTarget = QRReceived.Target as System.Windows.Application;
                     if (objAsTarget != null)
                         objAsTarget.Dispatcher.BeginInvoke(QRReceived, new object[] { this, new EventArgs() });
