@@ -134,10 +134,10 @@ namespace POS_Tester
         private void QRS_QRReceived(object sender, System.EventArgs e)
         {
             str_QRBufferedData = QRS.getIncomingText();
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 txb_readQR.Text = str_QRBufferedData;
-            }));
+            });
         }
 
 
@@ -161,13 +161,13 @@ namespace POS_Tester
                     QRS.ClearQR();
 
                     isGetQRCode = true;
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         QRCode = str_QRBufferedData;
                         txb_readQR.Text = QRCode;
                         rtb_log.AppendText("Scanner : Read QR" + Environment.NewLine);
                         rtb_log.AppendText(QRCode + Environment.NewLine);
-                    }));
+                    });
                 }
                 str_QRBufferedData = string.Empty;
             }
@@ -200,11 +200,11 @@ namespace POS_Tester
                 rtb_log.AppendText("Display POS : Customer Display Not Open" + Environment.NewLine);
                 return;
             }
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 DisplayPOS.classDisplayPOS.Line12(false, false, line1.Text, line2.Text);
                 rtb_log.AppendText("Dipslay : " + line1.Text + " " + line2.Text + Environment.NewLine);
-            }));
+            });
         }
         #endregion
 
