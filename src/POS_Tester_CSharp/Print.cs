@@ -15,9 +15,7 @@ namespace POS_Tester
         public void print()
         {
             PrintDocument PD = new PrintDocument();
-            PrintController printController = new StandardPrintController();
-        
-            PD.PrintController = printController;  
+            PD.PrintController = new StandardPrintController();
             PD.DefaultPageSettings.Margins.Left = 1;
             PD.DefaultPageSettings.Margins.Right = 1;
             PD.DefaultPageSettings.Margins.Top = 0;
@@ -32,12 +30,10 @@ namespace POS_Tester
 
             Font normalFont = new Font("Newsgoth BT", 7, FontStyle.Regular);
             Font boldFont = new Font("Newsgoth BT", 7, FontStyle.Bold);
-            Font BoldFont = new Font("Newsgoth BT", 7, FontStyle.Bold);
             Font MidBoldFont = new Font("Newsgoth BT", 10, FontStyle.Bold);
 
             StringFormat drawFormat = new StringFormat();
             SolidBrush blackBrush = new SolidBrush(Color.Black);
-            StringFormat drawFormatCenter = new StringFormat();
 
             e.Graphics.DrawImage(Properties.Resources.icon_newlogokaibw3, 75, 25, 104, 50);
 
